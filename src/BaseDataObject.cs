@@ -1,0 +1,7 @@
+namespace OnTime.DataAccessLayer
+{
+    public class BaseDataObject
+    {
+        public BaseDataObject() { }
+    }
+}
