@@ -1,0 +1,26 @@
+CREATE TABLE Projects (
+    ProjectID INTEGER IDENTITY(1,1) PRIMARY KEY,
+    ProjectName NVARCHAR(100) NOT NULL
+);
+CREATE TABLE ProjectUsers (
+    ProjectUserID INTEGER IDENTITY(1,1) PRIMARY KEY,
+    ProjectUserName NVARCHAR(50) NOT NULL,
+    ProjectUserPassword NVARCHAR(50) NOT NULL
+);
+CREATE TABLE Activities (
+    ActivityID INTEGER IDENTITY(1,1) PRIMARY KEY,
+    ProjectID INTEGER NOT NULL,
+    ActivityName NVARCHAR(100) NOT NULL
+);
+CREATE TABLE Assignments (
+    AssignmentID INTEGER IDENTITY(1,1) PRIMARY KEY,
+    ActivityID INTEGER NOT NULL,
+    ProjectUserID INTEGER NOT NULL
+);
+CREATE TABLE TimeReports (
+    TimeReportID INTEGER IDENTITY(1,1) PRIMARY KEY,
+    AssignmentID INTEGER NOT NULL,
+    ReportDate DATETIME NOT NULL,
+    ReportedTimeAmount DECIMAL(9,2) NOT NULL,
+    Notes NVARCHAR(500) NULL
+);
