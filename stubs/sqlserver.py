@@ -149,8 +149,6 @@ class Session(socketserver.BaseRequestHandler):
                 self.send(4, b'\x00\x00\x0b\x00\x06\x01\x00\x11\x00\x01\xff' + bytes([16, 0, 0, 0, 0, 0, 2]))
             elif kind == 0x10:  # LOGIN7: any login is accepted
                 self.send(4, self.login_reply())
-            elif kind == 6:  # attention
-                self.send(4, done(0xFD, 0x20))
             else:
                 self.send(4, self.request_reply(kind, Reader(data)))
 
