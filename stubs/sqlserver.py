@@ -2,7 +2,7 @@
 """A stand-in for Microsoft SQL Server, for running and testing the library here: it speaks the part of the
 TDS protocol that System.Data.SqlClient sends for the library's calls and hands the SQL to SQLite.
 Start: python3 stubs/sqlserver.py [--port 1433] [--db FILE]   (listens on 127.0.0.1; FILE gets db/schema.sql)"""
-import argparse, datetime, decimal, os, re, socketserver, sqlite3, struct
+import argparse, datetime, decimal, os, re, socket, socketserver, sqlite3, struct
 
 SCHEMA = open(os.path.join(os.path.dirname(__file__), '..', 'db', 'schema.sql')).read()
 TABLES = {}  # table (lower) -> (name, {column (lower): (type, length or precision, scale, nullable, identity, key)})
@@ -126,11 +126,11 @@ class Session(socketserver.BaseRequestHandler):
     def receive(self):
         kind, data = None, b''
         while True:
-            header = self.request.recv(8, socketserver.socket.MSG_WAITALL)
+            header = self.request.recv(8, socket.MSG_WAITALL)
             if len(header) < 8:
                 return None, None
             kind, status, length = struct.unpack('>BBH', header[:4])
-            data += self.request.recv(length - 8, socketserver.socket.MSG_WAITALL)
+            data += self.request.recv(length - 8, socket.MSG_WAITALL)
             if status & 1:
                 return kind, data
 
