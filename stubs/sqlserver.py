@@ -124,7 +124,7 @@ class Session(socketserver.BaseRequestHandler):
         self.options = {}
 
     def receive(self):
-        kind, data = None, b''
+        data = b''
         while True:
             header = self.request.recv(8, socket.MSG_WAITALL)
             if len(header) < 8:
