@@ -6,7 +6,7 @@ namespace OnTime.DataAccessLayer
 {
     public class DataAccess
     {
-        public static string ConnectionString = "User ID=sa;Password=;Data Source=(local);Initial Catalog=OnTime";
+        public static string ConnectionString = "Data Source=(local);Initial Catalog=OnTime;Integrated Security=true";
         public static bool Connectionless = true;
 
         private static SqlConnection activeConnection = null;
@@ -19,6 +19,8 @@ namespace OnTime.DataAccessLayer
 
         public static SqlConnection CreateConnection()
         {
+            if (activeTransaction != null)
+                return activeTransaction.Connection;
             if (Connectionless)
                 return new SqlConnection(ConnectionString);
             if (activeConnection == null)
@@ -38,22 +40,33 @@ namespace OnTime.DataAccessLayer
         public static void BeginTransaction()
         {
             if (activeTransaction == null)
-                activeTransaction = CreateConnection().BeginTransaction();
+            {
+                SqlConnection cnn = CreateConnection();
+                if (cnn.State != ConnectionState.Open)
+                    cnn.Open();
+                activeTransaction = cnn.BeginTransaction();
+            }
         }
         public static void CommitTransaction()
         {
             if (activeTransaction != null)
             {
+                SqlConnection cnn = activeTransaction.Connection;
                 activeTransaction.Commit();
                 activeTransaction = null;
+                if (Connectionless)
+                    cnn.Close();
             }
         }
         public static void RollbackTransaction()
         {
             if (activeTransaction != null)
             {
+                SqlConnection cnn = activeTransaction.Connection;
                 activeTransaction.Rollback();
                 activeTransaction = null;
+                if (Connectionless)
+                    cnn.Close();
             }
         }
         #region "Data Access Methods"

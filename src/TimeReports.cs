@@ -51,7 +51,7 @@ namespace OnTime.DataAccessLayer
             DataAccess.AddParameter(cmd, "@AssignmentID", assignmentID);
             DataAccess.AddParameter(cmd, "@ReportDate", reportDate);
             DataAccess.AddParameter(cmd, "@Amount", amount);
-            DataAccess.AddParameter(cmd, "@Notes", notes);
+            DataAccess.AddParameter(cmd, "@Notes", (object)notes ?? DBNull.Value, DbType.String);
             DataAccess.ExecuteSQL(cmd);
         }
         public static void DeleteTimeReport(int timeReportID)

@@ -166,8 +166,10 @@ namespace OnTime.DataAccessLayer.Tests
         {
             World w = NewWorld();
             TimeReports.InsertTimeReport(w.Assignments[1], Day, 7.75m, "tests");
-            DataRow row = TimeReports.LoadTimeReports(w.User, Day).TimeReports.Rows.Cast<DataRow>().Single();
-            Assert.Equal(new object[] { w.Assignments[1], Day, 7.75m, "tests" }, row.ItemArray.Skip(1));
+            TimeReports.InsertTimeReport(w.Assignments[0], Day, 1m, null);
+            DataRowCollection rows = TimeReports.LoadTimeReports(w.User, Day).TimeReports.Rows;
+            Assert.Equal(new object[] { w.Assignments[1], Day, 7.75m, "tests" }, rows[0].ItemArray.Skip(1));
+            Assert.Equal(DBNull.Value, rows[1]["Notes"]);
         }
 
         [Fact]
@@ -185,12 +187,16 @@ namespace OnTime.DataAccessLayer.Tests
         public void J11_Transactions_UndoRolledBackAndKeepCommittedWork()
         {
             World w = NewWorld();
-            DataAccess.Connectionless = false;
             try
             {
                 DataAccess.BeginTransaction();
                 TimeReports.InsertTimeReport(w.Assignments[0], Day, 1m, "rolled back");
                 DataAccess.RollbackTransaction();
+                DataAccess.Connectionless = false;
+                DataAccess.BeginTransaction();
+                TimeReports.InsertTimeReport(w.Assignments[0], Day, 1m, "rolled back");
+                DataAccess.RollbackTransaction();
+                DataAccess.ReleaseResources();
                 DataAccess.BeginTransaction();
                 TimeReports.InsertTimeReport(w.Assignments[0], Day, 2m, "committed");
                 DataAccess.CommitTransaction();
