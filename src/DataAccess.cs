@@ -54,7 +54,7 @@ namespace OnTime.DataAccessLayer
                 SqlConnection cnn = activeTransaction.Connection;
                 activeTransaction.Commit();
                 activeTransaction = null;
-                if (Connectionless)
+                if (cnn != activeConnection)
                     cnn.Close();
             }
         }
@@ -65,7 +65,7 @@ namespace OnTime.DataAccessLayer
                 SqlConnection cnn = activeTransaction.Connection;
                 activeTransaction.Rollback();
                 activeTransaction = null;
-                if (Connectionless)
+                if (cnn != activeConnection)
                     cnn.Close();
             }
         }
