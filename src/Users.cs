@@ -26,7 +26,7 @@ namespace OnTime.DataAccessLayer
         public static int AuthenticateUser(string userName, string password)
         {
             SqlCommand cmd = DataAccess.CreateCommand("SELECT ProjectUserID FROM ProjectUsers WHERE ProjectUserName=@UserName AND ProjectUserPassword=@Password");
-            DataAccess.AddParameter(cmd, "@USerName", userName);
+            DataAccess.AddParameter(cmd, "@UserName", userName);
             DataAccess.AddParameter(cmd, "@Password", password);
             object obj = DataAccess.LoadValue(cmd);
             if (obj == null || obj == DBNull.Value)
