@@ -72,11 +72,11 @@ namespace OnTime.DataAccessLayer
         #region "Data Access Methods"
         public static DataSet LoadData(string sqlSelect)
         {
-            DataSet ds = new DataSet(); return LoadData(sqlSelect, ds, string.Empty);
+            return LoadData(sqlSelect, new DataSet(), string.Empty);
         }
         public static DataSet LoadData(SqlCommand cmd)
         {
-            DataSet ds = new DataSet(); return LoadData(cmd, ds, string.Empty);
+            return LoadData(cmd, new DataSet(), string.Empty);
         }
         public static DataSet LoadData(string sqlSelect, DataTable dt)
         {
@@ -160,8 +160,7 @@ namespace OnTime.DataAccessLayer
         public static SqlCommand CreateCommand(string commandText)
         {
             SqlConnection cnn = CreateConnection();
-            SqlCommand cmd = new SqlCommand(commandText, cnn, GetTransaction());
-            return cmd;
+            return new SqlCommand(commandText, cnn, GetTransaction());
         }
         private static DbType InferType(object value)
         {

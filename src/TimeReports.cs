@@ -34,16 +34,14 @@ namespace OnTime.DataAccessLayer
         {
             SqlCommand cmd = DataAccess.CreateCommand("SELECT AssignmentID, ActivityName FROM Activities a JOIN Assignments s ON a.ActivityID = s.ActivityID WHERE ProjectUserID=@ProjectUserID");
             DataAccess.AddParameter(cmd, "@ProjectUserID", userID);
-            DataSet ds = DataAccess.LoadData(cmd);
-            return ds;
+            return DataAccess.LoadData(cmd);
         }
         public static DataSet LoadDailyReportedActivities(int userID, DateTime reportDate)
         {
             SqlCommand cmd = DataAccess.CreateCommand("SELECT TimeReportID, ActivityName, ReportedTimeAmount, Notes FROM Activities a JOIN Assignments s ON a.ActivityID = s.ActivityID JOIN TimeReports t ON s.AssignmentID = t.AssignmentID WHERE ReportDate=@ReportDate AND ProjectUserID=@ProjectUserID");
             DataAccess.AddParameter(cmd, "@ProjectUserID", userID);
             DataAccess.AddParameter(cmd, "@ReportDate", reportDate); 
-            DataSet ds = DataAccess.LoadData(cmd);
-            return ds;
+            return DataAccess.LoadData(cmd);
         }
         public static void InsertTimeReport(int assignmentID, DateTime reportDate, decimal amount, string notes)
         {
