@@ -1,4 +1,3 @@
-using OnTime.DataAccessLayer;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -7,8 +7,8 @@ using Xunit;
 
 namespace OnTime.DataAccessLayer.Tests
 {
-    // One test a job of ../shared/JOBS.md, through the library as a front end calls it, against the stand-in
-    public class JobTests : IClassFixture<StandInFixture>
+    // Tests of the library's public calls as a front end makes them, against the stand-in
+    public class DataAccessLayerTests : IClassFixture<StandInFixture>
     {
         private static readonly DateTime Day = new DateTime(2026, 12, 14);
 
@@ -79,7 +79,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J1_Projects_AreLoadedAndSaved()
+        public void Projects_AreLoadedAndSaved()
         {
             string name = Guid.NewGuid().ToString("N");
             AddChangeDelete(() => Projects.LoadProjects().Projects, t => Projects.SaveProjects((DsProjects)t.DataSet),
@@ -87,7 +87,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J2_Users_AreLoadedAndSaved()
+        public void Users_AreLoadedAndSaved()
         {
             string name = Guid.NewGuid().ToString("N");
             DataTable users = AddChangeDelete(() => Users.LoadUsers().ProjectUsers, t => Users.SaveUsers((DsUsers)t.DataSet),
@@ -96,7 +96,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J3_SignIn_GivesTheUserIDOrMinusOne()
+        public void SignIn_GivesTheUserIDOrMinusOne()
         {
             World w = NewWorld();
             Assert.Equal(w.User, Users.AuthenticateUser(w.Name, "pw"));
@@ -105,7 +105,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J4_ActivitiesOfAProject_AreLoadedAndSaved()
+        public void ActivitiesOfAProject_AreLoadedAndSaved()
         {
             World w = NewWorld();
             NewWorld();
@@ -117,7 +117,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J5_AssignmentsOfAnActivity_AreLoadedAndSaved()
+        public void AssignmentsOfAnActivity_AreLoadedAndSaved()
         {
             World w = NewWorld(), other = NewWorld();
             int activity = w.Activities[0];
@@ -129,7 +129,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J6_TimeReportsOfAUsersDay_AreLoadedAndSaved()
+        public void TimeReportsOfAUsersDay_AreLoadedAndSaved()
         {
             World w = NewWorld();
             DataTable reports = AddChangeDelete(() => TimeReports.LoadTimeReports(w.User, Day).TimeReports,
@@ -139,7 +139,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J7_ActivitiesAssignedToAUser_AreListed()
+        public void ActivitiesAssignedToAUser_AreListed()
         {
             World w = NewWorld();
             NewWorld();
@@ -149,7 +149,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J8_DailyReport_ListsTheDaysActivities()
+        public void DailyReport_ListsTheDaysActivities()
         {
             World w = NewWorld();
             TimeReports.InsertTimeReport(w.Assignments[0], Day, 2.5m, "mock-ups");
@@ -162,7 +162,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J9_InsertTimeReport_AddsARowWithTheValues()
+        public void InsertTimeReport_AddsARowWithTheValues()
         {
             World w = NewWorld();
             TimeReports.InsertTimeReport(w.Assignments[1], Day, 7.75m, "tests");
@@ -173,7 +173,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J10_DeleteTimeReport_RemovesOnlyThatRow()
+        public void DeleteTimeReport_RemovesOnlyThatRow()
         {
             World w = NewWorld();
             TimeReports.InsertTimeReport(w.Assignments[0], Day, 1m, "gone");
@@ -184,7 +184,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J11_Transactions_UndoRolledBackAndKeepCommittedWork()
+        public void Transactions_UndoRolledBackAndKeepCommittedWork()
         {
             World w = NewWorld();
             try
@@ -210,7 +210,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J12_SqlHelpers_LoadSaveExecuteAndTypeParameters()
+        public void SqlHelpers_LoadSaveExecuteAndTypeParameters()
         {
             string name = Guid.NewGuid().ToString("N");
             DataTable projects = DataAccess.LoadData("SELECT * FROM Projects").Tables[0];
@@ -228,7 +228,7 @@ namespace OnTime.DataAccessLayer.Tests
         }
 
         [Fact]
-        public void J13_StoredProcedure_IsCommandWithReturnValueAndUnknownToTheServer()
+        public void StoredProcedure_IsCommandWithReturnValueAndUnknownToTheServer()
         {
             SqlCommand cmd = DataAccess.CreateStoredProc("GetProjects");
             Assert.Equal(CommandType.StoredProcedure, cmd.CommandType);
